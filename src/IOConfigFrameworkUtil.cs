@@ -14,7 +14,9 @@ namespace NationalInstruments.TestStand.IOConfigurationFramework
             Verbose,
             WithoutSessionName,
             Concise,
-            ConciseWithName
+            ConciseWithName,
+            ConciseWithId,
+            VerboseWithId
         }
 
         /// <summary>

@@ -291,7 +291,7 @@ namespace NationalInstruments.TestStand.IOConfigurationFramework
                 IOSessionInfo sessionInfo = new IOSessionInfo(this, sessionIndex, sessionInformation);
                 // The sweepable attributes are looked up by instrument type and model, not by
                 // session index.
-                sessionInfo.PopulateAttributesAndCustomPanelInfo(Plugin, data, Plugin.GetAttributes(data, sessionIndex, IOConfigurationPlugin.AttributeFilter.AFilterNone), Plugin.GetSweepableAttributes(sessionInfo.SessionInformation.InstrumentType, sessionInfo.SessionInformation.InstrumentModel));
+                sessionInfo.PopulateAttributesAndCustomPanelInfo(Plugin, data, Plugin.GetAttributes(data, sessionIndex, AttributeFilter.AFilterNone), Plugin.GetSweepableAttributes(sessionInfo.SessionInformation.InstrumentType, sessionInfo.SessionInformation.InstrumentModel));
                 Sessions.Add(sessionInfo);
             }
         }

@@ -90,7 +90,7 @@ namespace NationalInstruments.TestStand.IOConfigurationFramework
             List<string> configList = new List<string>();
             foreach (var config in _mConfigurations)
             {
-                if (config.Value.CurrentLoadState == IOConfiguration.LoadState.Valid
+                if (config.Value.CurrentLoadState == IOConfiguration.LoadState.Loaded
                     && config.Value.Plugin != null)
                 {
                     configList.Add(IOConfigFrameworkUtil.GetIOConfigName(config.Value.PathOnDisk, true));
