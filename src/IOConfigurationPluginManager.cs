@@ -96,11 +96,10 @@ namespace NationalInstruments.TestStand.IOConfigurationFramework
         /// </returns>
         public IIOConfigurationPluginInternal GetPluginForFile(IEngine engine, string sfpApplicationVersion, string filePath)
         {
-            // Returns the first plugin, in dictionary order, that claims the file.
-            foreach (var item in _mPlugins)
+            // Returns the first plugin, in dictionary order, that loaded without error and claims
+            // the file; entries that failed to load are passed over.
+            foreach (var item in _mPlugins.Where(plugin => !plugin.Value.PluginContainError))
             {
-                // Entries that failed to load have no wrapped plugin, so this check throws for
-                // them before any later plugin is tried.
                 if (item.Value.IsFileSupported(sfpApplicationVersion, filePath))
                     return item.Value;
             }
