@@ -1,0 +1,101 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using NationalInstruments.TestStand.IOConfigurationFramework;
+using Xunit;
+using static NationalInstruments.TestStand.IOConfigurationFramework.IOConfigurationManager;
+
+namespace IOConfigurationFramework.Tests
+{
+    public partial class HostTests
+    {
+        const string OneSession = "[Session]\nAlias=DMM9\nInstrumentType=DMM\nModel=DMM-4081\nLocation=Dev9\n";
+
+        IOConfigurationManager Manager => GetInstance(_mHost.Engine);
+
+        [Fact]
+        public void TheDepotListsItsValidConfigurations()
+        {
+            var list = Manager.GetListOfConfiguration();
+            Assert.Contains("Bench.sfp", list);
+            Assert.Contains("PowerPanel.sfp", list);
+            Assert.Same(IOConfigFrameworkHelper.GetInstrumentStudioEditorPlugin(_mHost.Engine), _mHost.GetConfiguration("Bench.sfp").Plugin);
+        }
+
+        [Fact]
+        public void DepotChangesRaiseEventsForAddChangeRenameAndDelete()
+        {
+            var events = new List<ImportDepotModifiedEventArgs>();
+            ImportDepotModifiedEventHandler handler = (sender, e) => { lock (events) events.Add(e); };
+            bool Seen(ImportDepotChangeType type, string path)
+            {
+                lock (events) return events.Any(e => e.ChangeType == type && e.IOConfig.PathOnDisk == path);
+            }
+
+            Manager.InitializeAndLoadFiles();
+            Manager.ImportDepotModified += handler;
+            try
+            {
+                var path = _mHost.DepotFile("Events.sfp");
+                HostFixture.Retry(() => File.WriteAllText(path, OneSession));
+                HostFixture.WaitUntil(() => Seen(ImportDepotChangeType.IOConfigAdded, path));
+                HostFixture.Retry(() => File.AppendAllText(path, OneSession.Replace("DMM9", "DMM10")));
+                HostFixture.WaitUntil(() => Seen(ImportDepotChangeType.IOConfigModified, path) && _mHost.GetConfiguration("Events.sfp").Sessions.Count == 2);
+
+                // Mono's watcher reports a rename as an add and a delete, so the rename notice that
+                // Windows gives is raised through the manager's watcher before the file is moved.
+                var renamed = _mHost.DepotFile("Renamed.sfp");
+                var watcher = typeof(IOConfigurationManager).GetField("_mFolderWatcher", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Manager);
+                typeof(FileSystemWatcher).GetMethod("OnRenamed", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(watcher,
+                    new object[] { new RenamedEventArgs(WatcherChangeTypes.Renamed, IOConfigsConstants.ImportDepotPath, "Renamed.sfp", "Events.sfp") });
+                HostFixture.Retry(() => File.Move(path, renamed));
+                HostFixture.WaitUntil(() => Seen(ImportDepotChangeType.IOConfigRenamed, renamed));
+                lock (events) Assert.Equal(path, events.Single(e => e.ChangeType == ImportDepotChangeType.IOConfigRenamed).OldPath);
+                Assert.Equal("Renamed", _mHost.GetConfiguration("Renamed.sfp").DisplayName);
+                Assert.False(Manager.TryGetIOConfiguration(path, out _));
+
+                HostFixture.Retry(() => File.Delete(renamed));
+                HostFixture.WaitUntil(() => Seen(ImportDepotChangeType.IOConfigDeleted, renamed));
+                Assert.False(Manager.TryGetIOConfiguration(renamed, out _));
+            }
+            finally
+            {
+                Manager.ImportDepotModified -= handler;
+            }
+        }
+
+        [Fact]
+        public void LoadStatesForAnUnsupportedFileALockedFileAndAFileThePluginCannotSerialize()
+        {
+            Manager.InitializeAndLoadFiles();
+            HostFixture.Retry(() => File.WriteAllText(_mHost.DepotFile("notes.txt"), "not a configuration"));
+            HostFixture.WaitUntil(() => Manager.TryGetIOConfiguration(_mHost.DepotFile("notes.txt"), out _));
+            Assert.Null(_mHost.GetConfiguration("notes.txt").Plugin);
+            Assert.DoesNotContain("notes.txt", Manager.GetListOfConfiguration());
+
+            var broken = _mHost.DepotFile("Broken.sfp");
+            HostFixture.Retry(() => File.WriteAllText(broken, OneSession.Replace("DMM-4081", "DMM-0000")));
+            HostFixture.WaitUntil(() => Manager.TryGetIOConfiguration(broken, out var configuration)
+                && configuration.CurrentLoadState == IOConfiguration.LoadState.FailedAsErrorOccured);
+            Assert.Equal($"Failed to load the I/O configuration {broken}: Session DMM9: unknown instrument DMM DMM-0000.",
+                _mHost.GetConfiguration("Broken.sfp").GetDescription());
+            Assert.DoesNotContain("Broken.sfp", Manager.GetListOfConfiguration());
+
+            using (new FileStream(_mHost.DepotFile("Locked.sfp"), FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None))
+            {
+                HostFixture.WaitUntil(() => Manager.TryGetIOConfiguration(_mHost.DepotFile("Locked.sfp"), out var configuration)
+                    && configuration.CurrentLoadState == IOConfiguration.LoadState.FailedAsFileLocked);
+                Assert.Equal("The file is in use by another program.", _mHost.GetConfiguration("Locked.sfp").GetDescription());
+            }
+        }
+
+        [Fact]
+        public void FinallyCleanupDropsTheEngineOfEveryConfiguration()
+        {
+            var bench = _mHost.GetConfiguration("Bench.sfp");
+            CleanupForShutdown();
+            Assert.Null(bench.Engine);
+        }
+    }
+}
