@@ -501,6 +501,7 @@ namespace NationalInstruments.TestStand.IOConfigurationFramework
                 }
                 switch (type)
                 {
+                    case IOConfigFrameworkUtil.DescriptionType.Concise:
                     case IOConfigFrameworkUtil.DescriptionType.ConciseWithId:
                     case IOConfigFrameworkUtil.DescriptionType.ConciseWithName:
                         return mCustomPanelDescription;
@@ -508,7 +509,7 @@ namespace NationalInstruments.TestStand.IOConfigurationFramework
                     case IOConfigFrameworkUtil.DescriptionType.VerboseWithId:
                         return mCustomPanelLongDescription;
                     default:
-                        // Description types other than the four handled here are rejected for
+                        // Description types other than the five handled here are rejected for
                         // custom panels.
                         throw new ArgumentOutOfRangeException(nameof(type), type, null);
                 }
