@@ -168,7 +168,6 @@ namespace NationalInstruments.TestStand.IOConfigurationFramework
                 NotifyFilters.Attributes
                 | NotifyFilters.CreationTime
                 | NotifyFilters.FileName
-                | NotifyFilters.LastAccess
                 | NotifyFilters.LastWrite
                 | NotifyFilters.Security
                 | NotifyFilters.Size;
