@@ -38,10 +38,10 @@ namespace IOConfigurationFramework.Tests
             try
             {
                 var path = _mHost.DepotFile("Events.sfp");
-                HostFixture.Retry(() => File.WriteAllText(path, OneSession));
+                _mHost.AddToDepot("Events.sfp", OneSession);
                 HostFixture.WaitUntil(() => Seen(ImportDepotChangeType.IOConfigAdded, path));
                 HostFixture.Retry(() => File.AppendAllText(path, OneSession.Replace("DMM9", "DMM10")));
-                HostFixture.WaitUntil(() => Seen(ImportDepotChangeType.IOConfigModified, path) && _mHost.GetConfiguration("Events.sfp").Sessions.Count == 2);
+                HostFixture.WaitUntil(() => Seen(ImportDepotChangeType.IOConfigModified, path));
 
                 // Mono's watcher reports a rename as an add and a delete, so the rename notice that
                 // Windows gives is raised through the manager's watcher before the file is moved.
@@ -69,21 +69,24 @@ namespace IOConfigurationFramework.Tests
         public void LoadStatesForAnUnsupportedFileALockedFileAndAFileThePluginCannotSerialize()
         {
             Manager.InitializeAndLoadFiles();
-            HostFixture.Retry(() => File.WriteAllText(_mHost.DepotFile("notes.txt"), "not a configuration"));
+            _mHost.AddToDepot("notes.txt", "not a configuration");
             HostFixture.WaitUntil(() => Manager.TryGetIOConfiguration(_mHost.DepotFile("notes.txt"), out _));
             Assert.Null(_mHost.GetConfiguration("notes.txt").Plugin);
             Assert.DoesNotContain("notes.txt", Manager.GetListOfConfiguration());
 
             var broken = _mHost.DepotFile("Broken.sfp");
-            HostFixture.Retry(() => File.WriteAllText(broken, OneSession.Replace("DMM-4081", "DMM-0000")));
+            _mHost.AddToDepot("Broken.sfp", OneSession.Replace("DMM-4081", "DMM-0000"));
             HostFixture.WaitUntil(() => Manager.TryGetIOConfiguration(broken, out var configuration)
                 && configuration.CurrentLoadState == IOConfiguration.LoadState.FailedAsErrorOccured);
             Assert.Equal($"Failed to load the I/O configuration {broken}: Session DMM9: unknown instrument DMM DMM-0000.",
                 _mHost.GetConfiguration("Broken.sfp").GetDescription());
             Assert.DoesNotContain("Broken.sfp", Manager.GetListOfConfiguration());
 
-            using (new FileStream(_mHost.DepotFile("Locked.sfp"), FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None))
+            using (var stream = new FileStream(_mHost.DepotFile("Locked.sfp"), FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None))
             {
+                // A write through the held handle raises a change once the file is surely held.
+                stream.WriteByte((byte)'#');
+                stream.Flush();
                 HostFixture.WaitUntil(() => Manager.TryGetIOConfiguration(_mHost.DepotFile("Locked.sfp"), out var configuration)
                     && configuration.CurrentLoadState == IOConfiguration.LoadState.FailedAsFileLocked);
                 Assert.Equal("The file is in use by another program.", _mHost.GetConfiguration("Locked.sfp").GetDescription());

@@ -53,6 +53,16 @@ namespace IOConfigurationFramework.Tests
 
         public string DepotFile(string name) => Path.Combine(IOConfigsConstants.ImportDepotPath, name);
 
+        /// <summary>
+        /// Writes the file beside the depot and moves it in, so that the depot sees it whole.
+        /// </summary>
+        public void AddToDepot(string name, string content)
+        {
+            var staged = Path.Combine(Root, name);
+            File.WriteAllText(staged, content);
+            File.Move(staged, DepotFile(name));
+        }
+
         public IOConfiguration GetConfiguration(string name)
         {
             Assert.True(IOConfigurationManager.GetInstance(Engine).TryGetIOConfiguration(DepotFile(name), out var configuration));
