@@ -1,11 +1,12 @@
 // Stand-in for the studio editor plugin: a small working replacement that the framework finds
 // through MEF in its plugin folder. It reads its own plain-text configuration files (.sfp, see
 // SfpFile.cs) and knows instruments from its own table (InstrumentTable.cs). The editor and
-// studio application it would open are not here: the launch methods only report what they were
-// asked to open.
+// studio application it would open are not here: the launch methods report what they were asked
+// to open, and the round trip runs the command that STUDIO_EDITOR_COMMAND names, if any.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -162,9 +163,23 @@ namespace StudioPluginStandIn
         #endregion
 
         #region Launch
+        /// <summary>
+        /// Stands in for the editor: runs the command that STUDIO_EDITOR_COMMAND names with the
+        /// file's path and waits for it to end; with none set it returns at once.
+        /// </summary>
         public void LaunchApplicationForRoundTrip(string version, string filePath, string pinMapFilePath, long parentWindowHandle, bool isPinAware)
         {
             Console.WriteLine($"Studio editor {version}: edit {filePath}");
+            var editor = Environment.GetEnvironmentVariable("STUDIO_EDITOR_COMMAND");
+            if (string.IsNullOrEmpty(editor))
+            {
+                return;
+            }
+
+            using (var process = Process.Start(new ProcessStartInfo(editor, "\"" + filePath + "\"") { UseShellExecute = false }))
+            {
+                process.WaitForExit();
+            }
         }
 
         public void LaunchApplicationAndMonitorDevice(string version, string aliasName)
