@@ -1,8 +1,11 @@
 // The host's part, as a sequencer host does it: create the engine, list the plugins and the
-// import depot, turn one configuration into step data, and check a create-session step.
+// import depot, turn one configuration into step data, check a create-session step, then reach
+// the studio application, the editor and the file browser through their stand-ins.
 using System;
 using System.IO;
 using System.Linq;
+using System.Text;
+using Microsoft.Win32;
 using NationalInstruments.TestStand.Interop.API;
 using NationalInstruments.TestStand.IOConfigurationFramework;
 
@@ -52,7 +55,33 @@ namespace IOConfigurationExample
             Console.WriteLine($"Create-session step: {IOConfigFrameworkUtil.IsStepOfCreateSessionType(step)},"
                 + $" plugin installed: {step.AsPropertyObject().Attributes.GetValBoolean("IsPluginInstalled", 0)}");
 
+            RegisterStudioApplication(Path.GetFullPath("Studio"));
+            var dmm = first.Sessions[0].SessionInformation;
+            IOConfigFrameworkHelper.MonitorSfp(IOConfigsConstants.InstrStudioPluginId, dmm.AliasName, dmm.InstrumentType, engine);
+            IOConfigFrameworkHelper.LaunchInstrumentStudioInDebugMode(engine);
+            var edited = IOConfigFrameworkHelper.EditIOConfiguration(engine, first.Plugin.ID, Encoding.UTF8.GetBytes(first.SerializedDataStr),
+                Path.GetFileName(first.PathOnDisk), engine.AppMainHwnd, out var updated);
+            Console.WriteLine($"Edited: {edited}" + (edited ? $", now {updated.Sessions.Count} session(s)" : string.Empty));
+            first.OpenInExplorer();
+
             IOConfigurationManager.CleanupForShutdown();
+        }
+
+        /// <summary>
+        /// Installs the studio application stand-in: an empty application file and its registry
+        /// entry. Mono keeps registry key folders in lower case while the framework looks for the
+        /// key's cased name among the sub-key names, so a folder of that name is made beside it.
+        /// </summary>
+        static void RegisterStudioApplication(string folder)
+        {
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "InstrumentStudio.exe"), string.Empty);
+            using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\National Instruments\InstrumentStudio 2025\CurrentVersion"))
+            {
+                key.SetValue("Path", folder);
+            }
+
+            Directory.CreateDirectory(Path.Combine(Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH"), "LocalMachine", "software", "national instruments", "InstrumentStudio 2025"));
         }
 
         static void PrintAttributes(string kind, PropertyObject attributes)
