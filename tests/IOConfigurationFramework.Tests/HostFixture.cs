@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Microsoft.CSharp;
+using Microsoft.Win32;
 using NationalInstruments.TestStand.Interop.API;
 using NationalInstruments.TestStand.IOConfigurationFramework;
 using NationalInstruments.TestStand.IOConfigurationPlugin;
@@ -45,6 +46,28 @@ namespace IOConfigurationFramework.Tests
             }
 
             Engine = new Engine(Path.Combine(Root, "Engine"));
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "Registry"));
+            RegisterStudioApplication();
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(binaries, "stubs") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        }
+
+        public const string StudioKey = @"SOFTWARE\National Instruments\InstrumentStudio 2025";
+
+        /// <summary>
+        /// Installs the studio application stand-in: an empty application file and its registry
+        /// entry. Mono keeps registry key folders in lower case while the framework looks for the
+        /// key's cased name among the sub-key names, so a folder of that name is made beside it.
+        /// </summary>
+        public void RegisterStudioApplication()
+        {
+            var folder = Directory.CreateDirectory(Path.Combine(Root, "Studio")).FullName;
+            File.WriteAllText(Path.Combine(folder, "InstrumentStudio.exe"), string.Empty);
+            using (var key = Registry.LocalMachine.CreateSubKey(StudioKey + @"\CurrentVersion"))
+            {
+                key.SetValue("Path", folder);
+            }
+
+            Directory.CreateDirectory(Path.Combine(Root, "Registry", "LocalMachine", "software", "national instruments", "InstrumentStudio 2025"));
         }
 
         public string Root { get; }
