@@ -314,7 +314,7 @@ namespace NationalInstruments.TestStand.IOConfigurationFramework
                 var file = new FileInfo(filePath);
                 // An exclusive open fails with an IOException if any other handle is open on the
                 // file.
-                stream = file.Open(FileMode.Open, FileAccess.Read, FileShare.None);
+                stream = file.Open(FileMode.Open, FileAccess.ReadWrite, FileShare.None);
             }
             catch (IOException)
             {
