@@ -15,6 +15,8 @@ namespace NationalInstruments.TestStand.IOConfigurationFramework
 
         private static readonly object _mObjLock = new object();
         private static IOConfigurationManager _sInstance;
+        // The watcher raises its events on worker threads, so the configurations are only used
+        // under their own lock; ImportDepotModified is raised after the lock is released.
         private readonly Dictionary<string, IOConfiguration> _mConfigurations;
         private readonly FileSystemWatcher _mFolderWatcher;
         private Engine _mEngine;
@@ -72,10 +74,13 @@ namespace NationalInstruments.TestStand.IOConfigurationFramework
         public bool TryGetIOConfiguration(string filePath, out IOConfiguration configInfo)
         {
             InitializeAndLoadFiles();
-            if (_mConfigurations.ContainsKey(filePath))
+            lock (_mConfigurations)
             {
-                configInfo = _mConfigurations[filePath];
-                return true;
+                if (_mConfigurations.ContainsKey(filePath))
+                {
+                    configInfo = _mConfigurations[filePath];
+                    return true;
+                }
             }
             configInfo = null;
             return false;
@@ -88,12 +93,15 @@ namespace NationalInstruments.TestStand.IOConfigurationFramework
             InitializeAndLoadFiles();
 
             List<string> configList = new List<string>();
-            foreach (var config in _mConfigurations)
+            lock (_mConfigurations)
             {
-                if (config.Value.CurrentLoadState == IOConfiguration.LoadState.Loaded
-                    && config.Value.Plugin != null)
+                foreach (var config in _mConfigurations)
                 {
-                    configList.Add(IOConfigFrameworkUtil.GetIOConfigName(config.Value.PathOnDisk, true));
+                    if (config.Value.CurrentLoadState == IOConfiguration.LoadState.Loaded
+                        && config.Value.Plugin != null)
+                    {
+                        configList.Add(IOConfigFrameworkUtil.GetIOConfigName(config.Value.PathOnDisk, true));
+                    }
                 }
             }
             return configList;
@@ -122,30 +130,36 @@ namespace NationalInstruments.TestStand.IOConfigurationFramework
 
         public void CallCleanupForPlugins()
         {
-            foreach (var configuration in _mConfigurations)
+            lock (_mConfigurations)
             {
-                try
+                foreach (var configuration in _mConfigurations)
                 {
-                    configuration.Value.Plugin?.Cleanup();
-                }
-                catch (Exception)
-                {
-                    // Ignore cleanup errors
+                    try
+                    {
+                        configuration.Value.Plugin?.Cleanup();
+                    }
+                    catch (Exception)
+                    {
+                        // Ignore cleanup errors
+                    }
                 }
             }
         }
 
         public void CallCleanup()
         {
-            foreach (var configuration in _mConfigurations)
+            lock (_mConfigurations)
             {
-                try
+                foreach (var configuration in _mConfigurations)
                 {
-                    configuration.Value.Cleanup();
-                }
-                catch (Exception)
-                {
-                    // Ignore cleanup errors
+                    try
+                    {
+                        configuration.Value.Cleanup();
+                    }
+                    catch (Exception)
+                    {
+                        // Ignore cleanup errors
+                    }
                 }
             }
         }
@@ -186,61 +200,80 @@ namespace NationalInstruments.TestStand.IOConfigurationFramework
         /// </summary>
         private void AddNewFileToManager(string fullPath)
         {
-            // Guards against a file seen both by the initial scan and a Created event.
-            if (_mConfigurations.ContainsKey(fullPath))
+            IOConfiguration config;
+            lock (_mConfigurations)
             {
-                // We have already added the file
-                return;
+                // Guards against a file seen both by the initial scan and a Created event.
+                if (_mConfigurations.ContainsKey(fullPath))
+                {
+                    // We have already added the file
+                    return;
+                }
+
+                IIOConfigurationPluginInternal plugin;
+                string errMsg;
+                IOConfigFrameworkHelper.TryGetPluginForFile(
+                    fullPath,
+                    _mEngine,
+                    out plugin,
+                    out errMsg);
+
+                config = new IOConfiguration(
+                    _mEngine,
+                    fullPath,
+                    plugin,
+                    errMsg
+                );
+                _mConfigurations.Add(fullPath, config);
             }
-
-            IIOConfigurationPluginInternal plugin;
-            string errMsg;
-            IOConfigFrameworkHelper.TryGetPluginForFile(
-                fullPath,
-                _mEngine,
-                out plugin,
-                out errMsg);
-
-            IOConfiguration config = new IOConfiguration(
-                _mEngine,
-                fullPath,
-                plugin,
-                errMsg
-            );
-            _mConfigurations.Add(fullPath, config);
             OnImportDepotModified(new ImportDepotModifiedEventArgs(ImportDepotChangeType.IOConfigAdded, config));
         }
 
         private void OnExistingIOConfigFileDeleted(object sender, FileSystemEventArgs e)
         {
-            if (!_mConfigurations.ContainsKey(e.FullPath))
+            IOConfiguration ioConfiguration;
+            lock (_mConfigurations)
             {
-                // We do not have this file, do nothing
-                return;
-            }
+                if (!_mConfigurations.ContainsKey(e.FullPath))
+                {
+                    // We do not have this file, do nothing
+                    return;
+                }
 
-            IOConfiguration ioConfiguration = _mConfigurations[e.FullPath];
-            _mConfigurations.Remove(e.FullPath);
+                ioConfiguration = _mConfigurations[e.FullPath];
+                _mConfigurations.Remove(e.FullPath);
+            }
             OnImportDepotModified(new ImportDepotModifiedEventArgs(ImportDepotChangeType.IOConfigDeleted, ioConfiguration));
         }
 
         private void OnExistingIOConfigFileRenamed(object sender, RenamedEventArgs e)
         {
-            // Assumes the old path is tracked; a rename of an untracked file throws
-            // KeyNotFoundException.
-            IOConfiguration ioConfiguration = _mConfigurations[e.OldFullPath];
-            ioConfiguration.UpdateName(e.FullPath);
-            _mConfigurations.Remove(e.OldFullPath);
-            _mConfigurations.Add(e.FullPath, ioConfiguration);
+            IOConfiguration ioConfiguration;
+            lock (_mConfigurations)
+            {
+                // Assumes the old path is tracked; a rename of an untracked file throws
+                // KeyNotFoundException.
+                ioConfiguration = _mConfigurations[e.OldFullPath];
+                ioConfiguration.UpdateName(e.FullPath);
+                _mConfigurations.Remove(e.OldFullPath);
+                _mConfigurations.Add(e.FullPath, ioConfiguration);
+            }
             OnImportDepotModified(new ImportDepotModifiedEventArgs(ImportDepotChangeType.IOConfigRenamed, ioConfiguration, e.OldFullPath));
         }
 
         private void OnExistingIOConfigFileChanged(object sender, FileSystemEventArgs e)
         {
-            if (_mConfigurations.ContainsKey(e.FullPath))
+            IOConfiguration ioConfiguration = null;
+            lock (_mConfigurations)
             {
-                IOConfiguration ioConfiguration = _mConfigurations[e.FullPath];
-                ioConfiguration.Refresh();
+                if (_mConfigurations.ContainsKey(e.FullPath))
+                {
+                    ioConfiguration = _mConfigurations[e.FullPath];
+                    ioConfiguration.Refresh();
+                }
+            }
+            if (ioConfiguration != null)
+            {
                 OnImportDepotModified(new ImportDepotModifiedEventArgs(ImportDepotChangeType.IOConfigModified, ioConfiguration));
             }
         }

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading.Tasks;
 using NationalInstruments.TestStand.IOConfigurationFramework;
 using Xunit;
 using static NationalInstruments.TestStand.IOConfigurationFramework.IOConfigurationManager;
@@ -46,9 +47,7 @@ namespace IOConfigurationFramework.Tests
                 // Mono's watcher reports a rename as an add and a delete, so the rename notice that
                 // Windows gives is raised through the manager's watcher before the file is moved.
                 var renamed = _mHost.DepotFile("Renamed.sfp");
-                var watcher = typeof(IOConfigurationManager).GetField("_mFolderWatcher", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Manager);
-                typeof(FileSystemWatcher).GetMethod("OnRenamed", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(watcher,
-                    new object[] { new RenamedEventArgs(WatcherChangeTypes.Renamed, IOConfigsConstants.ImportDepotPath, "Renamed.sfp", "Events.sfp") });
+                Notify("OnRenamed", new RenamedEventArgs(WatcherChangeTypes.Renamed, IOConfigsConstants.ImportDepotPath, "Renamed.sfp", "Events.sfp"));
                 HostFixture.Retry(() => File.Move(path, renamed));
                 HostFixture.WaitUntil(() => Seen(ImportDepotChangeType.IOConfigRenamed, renamed));
                 lock (events) Assert.Equal(path, events.Single(e => e.ChangeType == ImportDepotChangeType.IOConfigRenamed).OldPath);
@@ -63,6 +62,33 @@ namespace IOConfigurationFramework.Tests
             {
                 Manager.ImportDepotModified -= handler;
             }
+        }
+
+        [Fact]
+        public void WatcherNoticesOnWorkerThreadsMeetQueriesOfTheDepot()
+        {
+            Manager.InitializeAndLoadFiles();
+            var notices = Task.Run(() => Parallel.For(0, 200, i =>
+            {
+                Notify("OnCreated", new FileSystemEventArgs(WatcherChangeTypes.Created, IOConfigsConstants.ImportDepotPath, $"race{i}.txt"));
+                Notify("OnDeleted", new FileSystemEventArgs(WatcherChangeTypes.Deleted, IOConfigsConstants.ImportDepotPath, $"race{i}.txt"));
+            }));
+            while (!notices.IsCompleted)
+            {
+                Assert.Contains("Bench.sfp", Manager.GetListOfConfiguration());
+            }
+
+            notices.Wait();
+            Assert.All(Enumerable.Range(0, 200), i => Assert.False(Manager.TryGetIOConfiguration(_mHost.DepotFile($"race{i}.txt"), out _)));
+        }
+
+        /// <summary>
+        /// Raises a notice through the manager's own watcher, as the watcher's worker threads do.
+        /// </summary>
+        void Notify(string method, FileSystemEventArgs notice)
+        {
+            var watcher = typeof(IOConfigurationManager).GetField("_mFolderWatcher", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Manager);
+            typeof(FileSystemWatcher).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(watcher, new object[] { notice });
         }
 
         [Fact]
