@@ -251,8 +251,12 @@ namespace NationalInstruments.TestStand.IOConfigurationFramework
             IOConfiguration ioConfiguration;
             lock (_mConfigurations)
             {
-                // Assumes the old path is tracked; a rename of an untracked file throws
-                // KeyNotFoundException.
+                if (!_mConfigurations.ContainsKey(e.OldFullPath))
+                {
+                    // We do not have this file, do nothing
+                    return;
+                }
+
                 ioConfiguration = _mConfigurations[e.OldFullPath];
                 ioConfiguration.UpdateName(e.FullPath);
                 _mConfigurations.Remove(e.OldFullPath);

@@ -57,6 +57,10 @@ namespace IOConfigurationFramework.Tests
                 HostFixture.Retry(() => File.Delete(renamed));
                 HostFixture.WaitUntil(() => Seen(ImportDepotChangeType.IOConfigDeleted, renamed));
                 Assert.False(Manager.TryGetIOConfiguration(renamed, out _));
+
+                // A rename of a file that was never tracked is passed over.
+                Notify("OnRenamed", new RenamedEventArgs(WatcherChangeTypes.Renamed, IOConfigsConstants.ImportDepotPath, "Known.sfp", "Unknown.sfp"));
+                Assert.False(Manager.TryGetIOConfiguration(_mHost.DepotFile("Known.sfp"), out _));
             }
             finally
             {
