@@ -44,9 +44,9 @@ namespace NationalInstruments.TestStand.IOConfigurationFramework
 				{
 					if (!pluginInformation.PluginContainError)
 					{
-						// Dictionary.Add throws if two loaded plugins report the same ID, and that
-						// exception is not caught here.
-						plugins.Add(pluginInformation.ID!, pluginInformation);
+						// A plugin that reports the ID of one loaded before it takes that one's place,
+						// as it does in the plugin settings.
+						plugins[pluginInformation.ID!] = pluginInformation;
 					}
 					else
 					{

@@ -34,6 +34,8 @@ namespace IOConfigurationFramework.Tests
             var binaries = AppDomain.CurrentDomain.BaseDirectory;
             File.Copy(Path.Combine(binaries, "StudioPlugin.dll"), Path.Combine(PluginFolder, "StudioPlugin.dll"));
             File.Copy(typeof(HostFixture).Assembly.Location, Path.Combine(PluginFolder, "UnsupportedPlugin.dll"));
+            // A second copy exports both plugins again under the same IDs.
+            File.Copy(typeof(HostFixture).Assembly.Location, Path.Combine(PluginFolder, "SameIds.dll"));
             File.WriteAllText(Path.Combine(PluginFolder, "NotDotNet.dll"), "not an assembly");
             CompileFailingPlugin();
 

@@ -34,7 +34,11 @@ namespace IOConfigurationFramework.Tests
         public void DiscoveryMarksAnUnsupportedVersionRecordsAFailingDllAndSkipsOtherFiles()
         {
             var plugins = IOConfigFrameworkHelper.GetAllPlugins(_mHost.Engine).ToList();
-            var old = plugins.Single(plugin => plugin.ID == UnsupportedPlugin.PluginId);
+            // Two files export the same plugins: the failed one stays once for each file, the
+            // loaded one once.
+            Assert.Equal(2, plugins.Count(plugin => plugin.ID == UnsupportedPlugin.PluginId));
+            Assert.Single(plugins, plugin => plugin.ID == VersionOnePlugin.PluginId);
+            var old = plugins.First(plugin => plugin.ID == UnsupportedPlugin.PluginId);
             Assert.True(old.PluginContainError);
             Assert.Equal($"The plugin Old Plugin ({UnsupportedPlugin.PluginId}) is not supported by this version of the framework.", old.ErrorDescription);
             var failing = plugins.Single(plugin => plugin.PluginPath.EndsWith("Failing.dll"));
