@@ -194,8 +194,9 @@ namespace NationalInstruments.TestStand.IOConfigurationFramework
             foreach (var plugin in pluginsInfo)
             {
                 // Installed plugins take precedence, so a stored entry never overwrites one that
-                // was discovered at startup.
-                if (!_mPlugins.ContainsKey(plugin.PluginId))
+                // was discovered at startup. An entry is matched by its PluginId, which for a
+                // plugin without an ID is its bare path and not its key.
+                if (!_mPlugins.Values.Any(existingPlugin => existingPlugin.PluginId == plugin.PluginId))
                 {
                     _mPlugins.Add(plugin.PluginId, new IOConfigurationPluginSetting(plugin, engine));
                 }

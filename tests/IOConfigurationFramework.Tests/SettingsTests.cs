@@ -1,9 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Xml.Linq;
 using NationalInstruments.TestStand.Interop.API;
 using NationalInstruments.TestStand.IOConfigurationFramework;
+using NationalInstruments.TestStand.IOConfigurationPlugin;
 using Xunit;
 
 namespace IOConfigurationFramework.Tests
@@ -48,6 +51,36 @@ namespace IOConfigurationFramework.Tests
             LoadSettingsFile(file, "<Plugins><Plugin Id=\"{older}\" Name=\"Older\" /></Plugins>", 2021);
             Assert.Equal("Select a version", Settings.GetPluginInfo("{older}").SelectedVersion);
             Assert.Equal("2.0", Settings.GetPluginInfo(HostFixture.StudioId).SelectedVersion);
+        }
+
+        [Fact]
+        public void APluginWithoutAnIdKeepsOneEntryAndItsSelectedVersionAfterARestart()
+        {
+            var file = Path.Combine(_mHost.Engine.GetTestStandPath(TestStandPaths.Config), "IOConfigurationSettings.ini");
+            var plugin = (IIOConfigurationPluginInternal)Activator.CreateInstance(typeof(IOConfigurationPlugin), BindingFlags.NonPublic | BindingFlags.Instance, null,
+                new object[] { _mHost.Engine, new NoIdPlugin(), typeof(HostFixture).Assembly.Location, false, string.Empty }, null);
+            IOConfigurationPluginsSetting Start() => (IOConfigurationPluginsSetting)Activator.CreateInstance(typeof(IOConfigurationPluginsSetting),
+                BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { _mHost.Engine, new[] { plugin } }, null);
+
+            File.Delete(file);
+            var before = Start();
+            Assert.Equal("2.0", before.GetPluginInfo(0).SelectedVersion);
+            before.GetPluginInfo(0).SelectedVersion = "1.0";
+            before.SaveDataInConfigFile();
+            File.SetLastWriteTime(file, new DateTime(2022, 1, 1));
+
+            var after = Start();
+            Assert.Equal(1, after.GetNumPlugins());
+            Assert.True(after.GetPluginInfo(0).IsInstalled);
+        }
+
+        /// <summary>
+        /// A plugin that reports no ID, so its settings entry goes by its path.
+        /// </summary>
+        public class NoIdPlugin : VersionOnePlugin, IIOConfigurationPlugin
+        {
+            public new string ID => null;
+            public new IEnumerable<string> GetSupportedEditorVersions() => new[] { "2.0", "1.0" };
         }
 
         /// <summary>
