@@ -194,11 +194,17 @@ namespace NationalInstruments.TestStand.IOConfigurationFramework
             foreach (var plugin in pluginsInfo)
             {
                 // Installed plugins take precedence, so a stored entry never overwrites one that
-                // was discovered at startup. An entry is matched by its PluginId, which for a
-                // plugin without an ID is its bare path and not its key.
-                if (!_mPlugins.Values.Any(existingPlugin => existingPlugin.PluginId == plugin.PluginId))
+                // was discovered at startup; only its selected version is kept, if the plugin
+                // still supports it. An entry is matched by its PluginId, which for a plugin
+                // without an ID is its bare path and not its key.
+                var existingPlugin = _mPlugins.Values.FirstOrDefault(setting => setting.PluginId == plugin.PluginId);
+                if (existingPlugin == null)
                 {
                     _mPlugins.Add(plugin.PluginId, new IOConfigurationPluginSetting(plugin, engine));
+                }
+                else if (existingPlugin.SupportedVersions.Contains(plugin.SelectedVersion))
+                {
+                    existingPlugin.SelectedVersion = plugin.SelectedVersion;
                 }
             }
         }

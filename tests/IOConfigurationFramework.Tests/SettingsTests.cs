@@ -72,6 +72,7 @@ namespace IOConfigurationFramework.Tests
             var after = Start();
             Assert.Equal(1, after.GetNumPlugins());
             Assert.True(after.GetPluginInfo(0).IsInstalled);
+            Assert.Equal("1.0", after.GetPluginInfo(0).SelectedVersion);
         }
 
         /// <summary>
