@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
 using NationalInstruments.TestStand.IOConfigurationFramework;
 using Xunit;
@@ -49,6 +50,9 @@ namespace IOConfigurationFramework.Tests
                 var renamed = _mHost.DepotFile("Renamed.sfp");
                 Notify("OnRenamed", new RenamedEventArgs(WatcherChangeTypes.Renamed, IOConfigsConstants.ImportDepotPath, "Renamed.sfp", "Events.sfp"));
                 HostFixture.Retry(() => File.Move(path, renamed));
+                // Mono hands its notices of the move to several threads; they are let through
+                // before the delete, whose notice could otherwise come first.
+                Thread.Sleep(200);
                 HostFixture.WaitUntil(() => Seen(ImportDepotChangeType.IOConfigRenamed, renamed));
                 lock (events) Assert.Equal(path, events.Single(e => e.ChangeType == ImportDepotChangeType.IOConfigRenamed).OldPath);
                 Assert.Equal("Renamed", _mHost.GetConfiguration("Renamed.sfp").DisplayName);
@@ -112,7 +116,10 @@ namespace IOConfigurationFramework.Tests
                 _mHost.GetConfiguration("Broken.sfp").GetDescription());
             Assert.DoesNotContain("Broken.sfp", Manager.GetListOfConfiguration());
 
-            using (var stream = new FileStream(_mHost.DepotFile("Locked.sfp"), FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None))
+            // The depot's own check of the new file may hold it for a moment, so the open is retried.
+            FileStream held = null;
+            HostFixture.Retry(() => held = new FileStream(_mHost.DepotFile("Locked.sfp"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None));
+            using (var stream = held)
             {
                 // A write through the held handle raises a change once the file is surely held.
                 stream.WriteByte((byte)'#');
