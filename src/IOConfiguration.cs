@@ -109,11 +109,14 @@ namespace NationalInstruments.TestStand.IOConfigurationFramework
             _mErrorMessage = errMsg;
             PathOnDisk = path;
             UpdateName(path);
-            // With no plugin, CurrentLoadState keeps its default value of Loaded, and
-            // SerializedDataStr stays null.
+            // With no plugin, the file is unsupported and SerializedDataStr stays null.
             if (plugin != null)
             {
                 Plugin = plugin;
+            }
+            else
+            {
+                CurrentLoadState = LoadState.FailedAsFileUnsupported;
             }
         }
         #endregion
