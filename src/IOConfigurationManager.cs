@@ -59,11 +59,12 @@ namespace NationalInstruments.TestStand.IOConfigurationFramework
 
         #region Public Methods
         /// <summary>
-        /// Plugin cleanup runs before configuration cleanup; the engine reference is dropped before
-        /// the garbage collection request.
+        /// The watcher stops first; plugin cleanup runs before configuration cleanup; the engine
+        /// reference is dropped before the garbage collection request.
         /// </summary>
         public void Cleanup()
         {
+            _mFolderWatcher.EnableRaisingEvents = false;
             this.CallCleanupForPlugins();
             this.CallCleanup();
             IEngine engineTmp = _mEngine;
