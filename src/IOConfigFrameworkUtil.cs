@@ -281,7 +281,7 @@ namespace NationalInstruments.TestStand.IOConfigurationFramework
         /// <returns></returns>
         internal static bool IsInstrumentStudioInstalled(IEngine engine)
         {
-            var key = GetInstrumentStudioRegistryKey(out var registryKeyLocation);
+            using var key = GetInstrumentStudioRegistryKey(out var registryKeyLocation);
             if (key == null)
             {
                 throw new Exception(GetLocalizedErrorMessage(engine, "MISSING_INSTRUMENT_STUDIO_REGISTRY_KEY"));
@@ -347,7 +347,7 @@ namespace NationalInstruments.TestStand.IOConfigurationFramework
             {
                 using (var baseKey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64))
                 {
-                    var key = baseKey.OpenSubKey(@"SOFTWARE\National Instruments");
+                    using var key = baseKey.OpenSubKey(@"SOFTWARE\National Instruments");
                     // Picks the greatest version suffix by ordinal string comparison, so "9" sorts
                     // above "10".
                     var instrStudioVerSubkey = key?.GetSubKeyNames().Where(subkey => subkey.StartsWith("InstrumentStudio "))
