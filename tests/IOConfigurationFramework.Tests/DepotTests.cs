@@ -73,7 +73,7 @@ namespace IOConfigurationFramework.Tests
         }
 
         [Fact]
-        public void WatcherNoticesOnWorkerThreadsMeetQueriesOfTheDepot()
+        public async Task WatcherNoticesOnWorkerThreadsMeetQueriesOfTheDepot()
         {
             Manager.InitializeAndLoadFiles();
             var notices = Task.Run(() => Parallel.For(0, 200, i =>
@@ -86,7 +86,7 @@ namespace IOConfigurationFramework.Tests
                 Assert.Contains("Bench.sfp", Manager.GetListOfConfiguration());
             }
 
-            notices.Wait();
+            await notices;
             Assert.All(Enumerable.Range(0, 200), i => Assert.False(Manager.TryGetIOConfiguration(_mHost.DepotFile($"race{i}.txt"), out _)));
         }
 
