@@ -474,7 +474,7 @@ namespace NationalInstruments.TestStand.IOConfigurationFramework
             //Attributes
             int index = 0;
             // The sweepable list is indexed separately, so both arrays fill from offset 0.
-            int channelBasedAttributesCount = 0;
+            int sweepableIndex = 0;
             foreach (KeyValuePair<string, AttributeInfo> entry in AllAttributes)
             {
                 PropertyObject attrPropObject = entry.Value.ToPropertyObject(engine);
@@ -484,7 +484,7 @@ namespace NationalInstruments.TestStand.IOConfigurationFramework
             foreach (KeyValuePair<string, AttributeInfo> entry in SweepableAttributes)
             {
                 PropertyObject attrPropObject = entry.Value.ToPropertyObject(engine);
-                sessionData.GetPropertyObject("SweepableAttributes", 0).SetPropertyObjectByOffset(channelBasedAttributesCount++, 1, attrPropObject);
+                sessionData.GetPropertyObject("SweepableAttributes", 0).SetPropertyObjectByOffset(sweepableIndex++, 1, attrPropObject);
             }
 
             return root;

@@ -13,7 +13,7 @@ namespace NationalInstruments.TestStand.IOConfigurationFramework
     {
         // private members
 
-        private static readonly object _mObjLock = new object();
+        private static readonly object _sObjLock = new object();
         private static IOConfigurationManager _sInstance;
         // The watcher raises its events on worker threads, so the configurations are only used
         // under their own lock; ImportDepotModified is raised after the lock is released.
@@ -26,7 +26,7 @@ namespace NationalInstruments.TestStand.IOConfigurationFramework
         /// </summary>
         public static IOConfigurationManager GetInstance(Engine engine)
         {
-            lock (_mObjLock)
+            lock (_sObjLock)
             {
                 return _sInstance ?? (_sInstance = new IOConfigurationManager(engine));
             }
@@ -38,7 +38,7 @@ namespace NationalInstruments.TestStand.IOConfigurationFramework
         /// </summary>
         public static void CleanupForShutdown()
         {
-            lock (_mObjLock)
+            lock (_sObjLock)
             {
                 _sInstance?.Cleanup();
             }

@@ -45,10 +45,10 @@ namespace NationalInstruments.TestStand.IOConfigurationFramework
                 string resourceName = string.Join(".", iconClassAndPropertyName, 0, iconClassAndPropertyName.Length - 1);
                 // The type lookup ignores case and returns null instead of throwing, so a missing
                 // type simply leaves IconFilePath unset.
-                var obj = Assembly.LoadFrom(pluginPath).GetType(resourceName, false, true);
-                if (obj != null)
+                var iconClass = Assembly.LoadFrom(pluginPath).GetType(resourceName, false, true);
+                if (iconClass != null)
                 {
-                    var iconData = (Icon?)obj.GetProperty(iconClassAndPropertyName[iconClassAndPropertyName.Length - 1])?.GetGetMethod().Invoke(null, null);
+                    var iconData = (Icon?)iconClass.GetProperty(iconClassAndPropertyName[iconClassAndPropertyName.Length - 1])?.GetGetMethod().Invoke(null, null);
                     // A using block on a null value is allowed; Dispose is only called when an
                     // icon was returned.
                     using (iconData)

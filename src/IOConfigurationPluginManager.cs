@@ -14,7 +14,7 @@ namespace NationalInstruments.TestStand.IOConfigurationFramework
     public class IOConfigurationPluginManager
     {
         static IOConfigurationPluginManager? _sInstance;
-        static readonly object _mObjLock = new object();
+        static readonly object _sObjLock = new object();
         readonly Dictionary<string, IOConfigurationPlugin> _mPlugins;
 
         /// <summary>
@@ -25,7 +25,7 @@ namespace NationalInstruments.TestStand.IOConfigurationFramework
         internal static IOConfigurationPluginManager GetInstance(IEngine engine)
         {
             // The lock keeps concurrent first callers from scanning the plugin folder twice.
-            lock (_mObjLock)
+            lock (_sObjLock)
             {
                 // The engine passed on later calls is ignored; the plugins stay as they were
                 // loaded the first time.

@@ -20,7 +20,7 @@ namespace NationalInstruments.TestStand.IOConfigurationFramework
         private const string SettingsMutexName = "IOConfigurationSettings";
         private const string IOConfigurationSettingsFileName = "IOConfigurationSettings.ini";
         private static volatile IOConfigurationPluginsSetting _sInstance;
-        private static volatile string _sCfgFileDataTime;
+        private static volatile string _sCfgFileDateTime;
         private readonly string _mCfgFilePath;
         private Dictionary<string, IOConfigurationPluginSetting> _mPlugins;
 
@@ -104,7 +104,7 @@ namespace NationalInstruments.TestStand.IOConfigurationFramework
                     {
                         // The last-write time is cached in a static field, so if the file is
                         // unchanged since the last successful load the parse is skipped.
-                        if (string.Compare(_sCfgFileDataTime, File.GetLastWriteTime(_mCfgFilePath).ToString(CultureInfo.InvariantCulture), StringComparison.InvariantCultureIgnoreCase) == 0)
+                        if (string.Compare(_sCfgFileDateTime, File.GetLastWriteTime(_mCfgFilePath).ToString(CultureInfo.InvariantCulture), StringComparison.InvariantCultureIgnoreCase) == 0)
                         {
                             return;
                         }
@@ -127,7 +127,7 @@ namespace NationalInstruments.TestStand.IOConfigurationFramework
                             }
 
                             UpdatePluginsList(pluginList, engine);
-                            _sCfgFileDataTime = File.GetLastWriteTime(_mCfgFilePath).ToString(CultureInfo.InvariantCulture);
+                            _sCfgFileDateTime = File.GetLastWriteTime(_mCfgFilePath).ToString(CultureInfo.InvariantCulture);
                         }
                     }
                 }
