@@ -55,7 +55,7 @@ namespace NationalInstruments.TestStand.IOConfigurationFramework
                     // GetInstrumentStudioEditorPlugin; the empty string and false are passed
                     // unchanged to the plugin.
                     instrumentStudioEditorPlugin.LaunchApplicationAndCreateDebugLayout(
-                        GetSelectedVersionByPluginId("{B6E2A126-04EB-4D58-998D-5C56B28D02F3}", engine),
+                        GetSelectedVersionByPluginId(IOConfigsConstants.InstrStudioPluginId, engine),
                         string.Empty,
                         false);
                 }
@@ -82,7 +82,7 @@ namespace NationalInstruments.TestStand.IOConfigurationFramework
             string errorMsg;
             TryGetPluginById(
                 engine,
-                "{B6E2A126-04EB-4D58-998D-5C56B28D02F3}",
+                IOConfigsConstants.InstrStudioPluginId,
                 out var plugin,
                 out errorMsg);
             return plugin;
@@ -233,7 +233,7 @@ namespace NationalInstruments.TestStand.IOConfigurationFramework
             {
                 // Fallback icon used whenever the plugin cannot be resolved, including for an
                 // empty ID.
-                return "IOConfigurationSteps\\NoIOConfigEditorPlugin.ico";
+                return IOConfigIconStrings.NoIOConfigEditorFound;
             }
             return plugin.IconFilePath;
         }

@@ -44,10 +44,10 @@ namespace NationalInstruments.TestStand.IOConfigurationFramework
                 return String.Empty;
             }
 
-            string sharedDirectory = "%public%\\Documents\\National Instruments\\TestStand\\Shared\\IO Configurations";
+            string sharedDirectory = IOConfigsConstants.ImportDepotRelativePath;
             int lastIndex = sharedDirectory.LastIndexOf('\\');
             // Keeps the first 19 characters of the shared directory path and its last segment with
-            // the leading backslash. For the path above that gives "%public%\Documents\...\IO
+            // the leading backslash. For the import depot path that gives "%public%\Documents\...\IO
             // Configurations"; the file name is then appended, so ShortPath never reflects the
             // file's real directory.
             string directory = sharedDirectory.Substring(0, 19) + "..." + sharedDirectory.Substring(lastIndex, (sharedDirectory.Length - lastIndex));
@@ -171,7 +171,7 @@ namespace NationalInstruments.TestStand.IOConfigurationFramework
         public PropertyObject ToPropertyObject(IEngine engine)
         {
             //Root page
-            PropertyObject root = engine.NewPropertyObject(PropertyValueTypes.PropValType_NamedType, false, "NI_IOConfiguration", 0);
+            PropertyObject root = engine.NewPropertyObject(PropertyValueTypes.PropValType_NamedType, false, IOConfigsConstants.ConfigurationTypeName, 0);
 
             //Display name
             root.SetValString("DisplayName", 0, IOConfigFrameworkUtil.GetLocalizedStr(engine,
@@ -431,7 +431,7 @@ namespace NationalInstruments.TestStand.IOConfigurationFramework
         public PropertyObject ToPropertyObject(IEngine engine)
         {
             //Root page
-            PropertyObject root = engine.NewPropertyObject(PropertyValueTypes.PropValType_NamedType, false, "NI_SessionDisplayInfo", 0);
+            PropertyObject root = engine.NewPropertyObject(PropertyValueTypes.PropValType_NamedType, false, IOConfigsConstants.SessionDisplayInfoTypeName, 0);
 
             //Display name
             root.SetValString("DisplayName", 0, SessionInformation.AliasName);
@@ -542,7 +542,7 @@ namespace NationalInstruments.TestStand.IOConfigurationFramework
         public virtual PropertyObject ToPropertyObject(IEngine engine)
         {
             //Attribute page
-            PropertyObject attribute = engine.NewPropertyObject(PropertyValueTypes.PropValType_NamedType, false, "NI_IOSessionAttribute", 0);
+            PropertyObject attribute = engine.NewPropertyObject(PropertyValueTypes.PropValType_NamedType, false, IOConfigsConstants.SessionAttributeTypeName, 0);
             attribute.SetValNumber("Id", 0, Attribute.ID);
             attribute.SetValString("DisplayName", 0, Attribute.DisplayName);
             attribute.SetValNumber("Type", 0, (int)Attribute.Type);
