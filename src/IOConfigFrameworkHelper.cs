@@ -79,12 +79,11 @@ namespace NationalInstruments.TestStand.IOConfigurationFramework
         public static IIOConfigurationPluginInternal GetInstrumentStudioEditorPlugin(IEngine engine)
         {
             // The error message is discarded; callers only see null when lookup fails.
-            string errorMsg;
             TryGetPluginById(
                 engine,
                 IOConfigsConstants.InstrStudioPluginId,
                 out var plugin,
-                out errorMsg);
+                out _);
             return plugin;
         }
 
@@ -228,8 +227,7 @@ namespace NationalInstruments.TestStand.IOConfigurationFramework
         public static string GetIconPath(IEngine engine, string pluginId)
         {
             IIOConfigurationPluginInternal plugin;
-            string errorMsg;
-            if (!TryGetPluginById(engine, pluginId, out plugin, out errorMsg))
+            if (!TryGetPluginById(engine, pluginId, out plugin, out _))
             {
                 // Fallback icon used whenever the plugin cannot be resolved, including for an
                 // empty ID.
@@ -399,7 +397,7 @@ namespace NationalInstruments.TestStand.IOConfigurationFramework
             {
                 // The file is written to and read back from the TestStand temp folder; filePath
                 // must match where DeserializeToFile writes for the timestamp check to work.
-                string tempPath = ((IEngine)engine).GetTestStandPath(TestStandPaths.Temp);
+                string tempPath = engine.GetTestStandPath(TestStandPaths.Temp);
                 string filePath = Path.Combine(tempPath, fileName);
 
                 // Deserialize to a temporary file
@@ -414,7 +412,7 @@ namespace NationalInstruments.TestStand.IOConfigurationFramework
                 DateTime originalTimeStamp = new FileInfo(filePath).LastWriteTime;
 
                 // Edit the IO configuration
-                EditIOConfiguration((IEngine)engine, plugin, deserializedFilePath, parentWindowHandle, false, "");
+                EditIOConfiguration(engine, plugin, deserializedFilePath, parentWindowHandle, false, "");
 
                 // Check if the file changed or if IO configuration needs to be added, and set the updatedConfigInfo accordingly:
                 return GetUpdatedConfigInfo(engine, plugin, filePath, originalTimeStamp, errMsg, out updatedConfigInfo);

@@ -37,8 +37,8 @@ namespace NationalInstruments.TestStand.IOConfigurationFramework
             var propObj = setupPropObj.GetPropertyObject(IOConfigsConstants.IOConfigurationsLookup).GetPropertyObjectByOffset(0);
             var isPluginInstalled = IOConfigFrameworkHelper.TryGetPluginById(engine,
                 propObj.GetValString(IOConfigsConstants.PluginIdLookup, 0),
-                out var plugin,
-                out var errorMsg);
+                out _,
+                out _);
             step.AsPropertyObject().Attributes.SetValBoolean("IsPluginInstalled", 1, isPluginInstalled);
         }
 
@@ -74,23 +74,23 @@ namespace NationalInstruments.TestStand.IOConfigurationFramework
                         case AttributeDataType.UInt64:
                             var range = plugin.GetRangeForAttributes(instrumentType, instrumentModel, attribute.ID);
                             attributeInfo = new NumericAttributeInfo(attribute,
-                                channelNames.ToList(),
+                                channelNames,
                                 range.Item1,
                                 range.Item2);
                             break;
                         case AttributeDataType.String:
                             attributeInfo = new AttributeInfo(attribute,
-                                channelNames.ToList());
+                                channelNames);
                             break;
                         case AttributeDataType.Enumeration:
                             var enums = plugin.GetEnumValuesForAttribute(instrumentType, instrumentModel, attribute.ID);
                             attributeInfo = new EnumAttributeInfo(attribute,
-                                channelNames.ToList(),
+                                channelNames,
                                 enums.ToList());
                             break;
                         default:
                             attributeInfo = new AttributeInfo(attribute,
-                                channelNames.ToList());
+                                channelNames);
                             break;
                     }
 
@@ -245,7 +245,7 @@ namespace NationalInstruments.TestStand.IOConfigurationFramework
             params object[] args)
         {
             var value = engine.GetResourceString(category, symbol, "", out var isFound);
-            found = (bool)isFound;
+            found = isFound;
             if (!found)
             {
                 // A missing resource yields the key itself, so callers always get a non-null
@@ -270,8 +270,7 @@ namespace NationalInstruments.TestStand.IOConfigurationFramework
             string symbol,
             params object[] args)
         {
-            string str = RStringFormat(engine, category, symbol, out var _, args);
-            return str;
+            return RStringFormat(engine, category, symbol, out _, args);
         }
 
         /// <summary>

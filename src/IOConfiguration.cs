@@ -184,7 +184,7 @@ namespace NationalInstruments.TestStand.IOConfigurationFramework
             root.SetValString("SerializedData", 0, SerializedDataStr);
 
             // Extension
-            root.SetValString("Extension", 0, Path.GetExtension(PathOnDisk).TrimStart(new char[] { '.' }));
+            root.SetValString("Extension", 0, Path.GetExtension(PathOnDisk).TrimStart('.'));
 
             // Timestamp
             root.SetValString("TimeStamp", 0, new FileInfo(PathOnDisk).LastWriteTime.ToString(System.Globalization.CultureInfo.InvariantCulture));
@@ -377,7 +377,7 @@ namespace NationalInstruments.TestStand.IOConfigurationFramework
         {
             // For a custom panel, attribute lists are never filled; only the panel metadata is
             // cached.
-            if (this.SessionInformation.IsCustomPanel == true)
+            if (this.SessionInformation.IsCustomPanel)
             {
                 UpdateCustomPanelInformation();
             }

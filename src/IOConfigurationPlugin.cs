@@ -29,7 +29,7 @@ namespace NationalInstruments.TestStand.IOConfigurationFramework
             if (_mIOConfigurationPlugin != null && sfpVersion != new Version(_mIOConfigurationPlugin.OldestCompatibleVersion))
             {
                 ErrorDescription = IOConfigFrameworkUtil.GetLocalizedErrorMessage(engine, "PLUGIN_IS_NOT_SUPPORTED",
-                    new object[] { ioConfigurationPlugin!.DisplayName!, ioConfigurationPlugin.ID! });
+                    ioConfigurationPlugin!.DisplayName!, ioConfigurationPlugin.ID!);
                 PluginContainError = true;
             }
 

@@ -82,7 +82,7 @@ namespace NationalInstruments.TestStand.IOConfigurationFramework
                 return _mPlugins[id];
             }
 
-            throw new ArgumentException(IOConfigFrameworkUtil.GetLocalizedErrorMessage(engine, "PLUGIN_WITH_ID_NOT_FOUND", new object[] { id }));
+            throw new ArgumentException(IOConfigFrameworkUtil.GetLocalizedErrorMessage(engine, "PLUGIN_WITH_ID_NOT_FOUND", id));
         }
 
         /// <summary>
@@ -104,7 +104,7 @@ namespace NationalInstruments.TestStand.IOConfigurationFramework
                     return item.Value;
             }
 
-            throw new ArgumentException(IOConfigFrameworkUtil.GetLocalizedErrorMessage(engine, "FILE_NOT_SUPPORTED", new object[] { filePath }));
+            throw new ArgumentException(IOConfigFrameworkUtil.GetLocalizedErrorMessage(engine, "FILE_NOT_SUPPORTED", filePath));
         }
 
         /// <summary>
